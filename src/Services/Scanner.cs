@@ -25,7 +25,7 @@ public static class Scanner
 
     private static List<FileEntry> List(ScanOptions options, IProgress<ScanProgress> progress, CancellationToken token, ref int errors)
     {
-        const FileAttributes hiddenOrSystem = FileAttributes.Hidden | FileAttributes.System;
+        bool Kept(FileSystemInfo item) => !options.SkipHidden || (item.Attributes & (FileAttributes.Hidden | FileAttributes.System)) == 0;
         var files = new List<FileEntry>();
         // Overlapping folders such as D:\a and D:\a\b reach a file twice, and it must never be
         // offered as its own duplicate. Paths ignore case, as MainWindow's folder list does.
@@ -40,7 +40,7 @@ public static class Scanner
             {
                 foreach (var file in dir.GetFiles())
                 {
-                    if ((!options.SkipHidden || (file.Attributes & hiddenOrSystem) == 0)
+                    if (Kept(file)
                         && file.Length >= options.MinSize
                         && (options.Extensions.Count == 0 || options.Extensions.Contains(file.Extension))
                         && seen.Add(file.FullName))
@@ -52,7 +52,7 @@ public static class Scanner
                 {
                     foreach (var sub in dir.GetDirectories())
                     {
-                        if (!options.SkipHidden || (sub.Attributes & hiddenOrSystem) == 0)
+                        if (Kept(sub))
                         {
                             pending.Push(sub);
                         }
