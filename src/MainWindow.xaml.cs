@@ -457,10 +457,10 @@ public partial class MainWindow : Window
         }
 
         // Önizleme panelerindeki dosyaları bırak (Explorer, açık dosyayı silmemize izin vermiyor).
-        var kept = LeftPane.Current;
+        var leftFile = LeftPane.Current;
         // Both files are captured before release so the panes can be restored, or one side kept.
-        var otherPane = RightPane.Current;
-        var otherFile = ReferenceEquals(sender, LeftPane) ? otherPane : kept;
+        var rightFile = RightPane.Current;
+        var otherFile = ReferenceEquals(sender, LeftPane) ? rightFile : leftFile;
         LeftPane.ReleaseFile();
         RightPane.ReleaseFile();
 
@@ -472,7 +472,7 @@ public partial class MainWindow : Window
         {
             MessageBox.Show(this, ex.Message, "Silinemedi", MessageBoxButton.OK, MessageBoxImage.Error);
             // On failure the same pair is shown again.
-            ShowGroup(group, kept, otherPane);
+            ShowGroup(group, leftFile, rightFile);
             return;
         }
 
